@@ -1,0 +1,24 @@
+namespace Microsoft.Azure.ManagementExtensions
+{
+    using Microsoft.Azure.IdentityExtensions;
+    using Microsoft.Azure.Management.Storage.Models;
+    using System.Collections.Generic;
+    using System.Threading.Tasks;
+
+    /// <summary>
+    /// Storage account operations scoped to SubscriptionId and ResourceGroupName.
+    /// </summary>
+    public interface IStorageOps
+    {
+        string ResourceGroupName { get; set; }
+        IAuthenticator Authenticator { get; set; }
+        string SubscriptionId { get; set; }
+        /// <summary>
+        /// Defaults to StandardLRS and the Storage kind.
+        /// </summary>
+        Task<StorageAccount> NewStorageAccountAsync(string accountName, string location, IDictionary<string, string> tags, SkuName sku = SkuName.StandardLRS, Kind kind = Kind.Storage);
+        Task<StorageAccount> GetStorageAccountAsync(string accountName);
+        Task DeleteStorageAccountAsync(string accountName);
+        Task<IList<StorageAccountKey>> GetStorageAccountKeysAsync(string accountName);
+    }
+}
