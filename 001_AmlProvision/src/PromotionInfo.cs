@@ -1,4 +1,4 @@
-using AzureML.Sdk;
+using Microsoft.Azure.ML.Sdk;
 using System.Dynamic;
 using System.Runtime.CompilerServices;
 using System.Web.Script.Serialization;
