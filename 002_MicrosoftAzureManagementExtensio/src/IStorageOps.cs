@@ -10,6 +10,10 @@ namespace Microsoft.Azure.ManagementExtensions
     /// </summary>
     public interface IStorageOps
     {
+        /// <summary>
+        /// Every account operation runs inside this resource group, so it has to be set before any
+        /// call is made.
+        /// </summary>
         string ResourceGroupName { get; set; }
         IAuthenticator Authenticator { get; set; }
         string SubscriptionId { get; set; }

@@ -6,8 +6,8 @@ namespace Microsoft.Azure.ManagementExtensions
     using System.Threading.Tasks;
 
     /// <summary>
-    /// Tenant lookup by name and location listing are on the implementation only, not this
-    /// contract.
+    /// Only the authenticator is held here; GetLocationsAsync takes the subscription ID as an
+    /// argument for each call.
     /// </summary>
     public interface ISubscriptionOps
     {
@@ -15,5 +15,7 @@ namespace Microsoft.Azure.ManagementExtensions
         Task<IList<Subscription>> GetSubscriptionsAsync();
         Task<Subscription> GetSubscriptionByName(string subscriptionName);
         Task<IList<string>> GetTenantsAsync();
+        Task<string> GetTenantByNameAsync(string tenantName);
+        Task<IList<string>> GetLocationsAsync(string subscriptionId);
     }
 }
