@@ -149,6 +149,12 @@ namespace Microsoft.WindowsAzure.Storage.Blob
             return File.ReadAllText(Local);
         }
 
+        public bool Exists()
+        {
+            Authorize("r");
+            return File.Exists(Local);
+        }
+
         public void UploadText(string content)
         {
             Authorize("wc");

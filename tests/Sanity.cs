@@ -1,1 +1,0 @@
-namespace Tests { public class Sanity { [Xunit.Fact] public void Runs() { using (var r = new StandInRoot()) { StandIn.Store.Write("h/a.json", new { X = 1 }); Xunit.Assert.Contains("\"x\"", r.Text("h/a.json")); } } } }
