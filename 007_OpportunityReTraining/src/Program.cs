@@ -1,6 +1,7 @@
 namespace OpportunityReTraining
 {
     using Microsoft.Azure.IdentityExtensions;
+    using Microsoft.Azure.MachineLearning.Contracts;
     using Microsoft.Azure.UtilityExtensions;
     using Microsoft.CortanaAnalyticsUtilities;
     using Microsoft.WindowsAzure.Storage;
@@ -48,11 +49,11 @@ namespace OpportunityReTraining
                 }
 
                 // The retrained learner's location: scheme and host, container and blob, SAS query.
-                var learner = client.GetPredictionsOutputBlobLocations()["output2"];
+                var learner = BlobReference.CreateFromSasBlobUri(client.GetPredictionsOutputBlobLocations()["output2"]);
                 bool isNewTenant = !container.GetBlockBlobReference(referenceMetricFile).Exists();
                 client.RunUpdateResource(new Uri((string)settings["UpdateResourceUrl"]), (string)settings["UpdateResourceApiKey"],
                     arguments.CustomerStorageName, storageKey, containerName, metricFile, referenceMetricFile, learnerFile, learnerFile,
-                    (string)settings["ModelName"], learner.GetLeftPart(UriPartial.Authority) + "/", learner.AbsolutePath.TrimStart('/'), learner.Query, isNewTenant);
+                    (string)settings["ModelName"], learner.BaseLocation, learner.RelativeLocation, learner.SasBlobToken, isNewTenant);
                 Console.WriteLine(client.ModelRetrainedStatus == 1 ? "The model was retrained and patched." : "The model was left as it was.");
                 return 0;
             }
