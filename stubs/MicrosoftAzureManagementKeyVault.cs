@@ -45,9 +45,7 @@ namespace Microsoft.Azure.Management.KeyVault
 
         public Task DeleteAsync(string resourceGroupName, string vaultName)
         {
-            var address = service.Resource(resourceGroupName, Type, vaultName);
-            ManagementService.Read<Vault>(address);
-            Store.Delete(address + ".json");
+            ManagementService.Delete(service.Resource(resourceGroupName, Type, vaultName));
             return Task.CompletedTask;
         }
     }

@@ -56,6 +56,13 @@ namespace StandIn
         internal static T Read<T>(string address) where T : class =>
             Store.Read<T>(address + ".json") ?? throw new CloudException(HttpStatusCode.NotFound, IdOf(address) + " was not found.");
 
+        /// <summary>Deletes an existing record with whatever lies below it.</summary>
+        internal static void Delete(string address)
+        {
+            Read<object>(address);
+            Store.Delete(address + ".json");
+        }
+
         public void Dispose()
         {
         }

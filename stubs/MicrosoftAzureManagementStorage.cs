@@ -48,9 +48,7 @@ namespace Microsoft.Azure.Management.Storage
 
         public Task DeleteAsync(string resourceGroupName, string accountName)
         {
-            var address = service.Resource(resourceGroupName, Type, accountName);
-            ManagementService.Read<StorageAccount>(address);
-            Store.Delete(address + ".json");
+            ManagementService.Delete(service.Resource(resourceGroupName, Type, accountName));
             return Task.CompletedTask;
         }
 
