@@ -1,12 +1,14 @@
 // Stand-in for the key vault management library (Microsoft.Azure.Management.KeyVault + .Models) and the key
 // vault resource provider behind it: a vault is the record .../resourceGroups/{rg}/providers/Microsoft.KeyVault/
-// vaults/{name}.json {id, name, type, location, tags, properties:{tenantId, accessPolicies}}, which the vault
-// data stand-in reads.
+// vaults/{name}.json {id, name, type, location, tags, properties:{tenantId, sku, accessPolicies}}, which the vault
+// data stand-in reads; like the service, it refuses to write a vault without a sku.
 namespace Microsoft.Azure.Management.KeyVault
 {
     using Microsoft.Rest;
+    using Microsoft.Rest.Azure;
     using Models;
     using StandIn;
+    using System.Net;
     using System.Threading.Tasks;
 
     public class KeyVaultManagementClient : ManagementService
@@ -32,6 +34,10 @@ namespace Microsoft.Azure.Management.KeyVault
         /// <summary>Writes the vault whole, as the parameters give it.</summary>
         public Task<Vault> CreateOrUpdateAsync(string resourceGroupName, string vaultName, VaultCreateOrUpdateParameters parameters)
         {
+            if (parameters.Properties?.Sku == null)
+            {
+                throw new CloudException(HttpStatusCode.BadRequest, "The vault properties need a sku.");
+            }
             var address = service.Resource(resourceGroupName, Type, vaultName);
             Store.Write(address + ".json", new Vault
             {
@@ -87,7 +93,24 @@ namespace Microsoft.Azure.Management.KeyVault.Models
     public class VaultProperties
     {
         public Guid TenantId { get; set; }
+        public Sku Sku { get; set; }
         public IList<AccessPolicyEntry> AccessPolicies { get; set; }
+    }
+
+    public enum SkuName
+    {
+        Standard,
+        Premium
+    }
+
+    public class Sku
+    {
+        public Sku(SkuName name)
+        {
+            Name = name;
+        }
+
+        public SkuName Name { get; set; }
     }
 
     public class AccessPolicyEntry

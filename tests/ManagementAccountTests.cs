@@ -49,6 +49,7 @@ namespace Tests
                 Assert.Equal(Tenant, (string)record["tenantId"]);
                 Assert.Equal(new[] { "all" }, record["accessPolicies"][0]["permissions"]["certificates"].Values<string>());
                 Assert.Equal(new[] { "get", "set" }, record["accessPolicies"][1]["permissions"]["secrets"].Values<string>());
+                Assert.Equal("Standard", (string)record["sku"]["name"]);
 
                 await client.KeyVaultOps.DeleteKeyVaultAsync("vault1");
                 Assert.Equal(HttpStatusCode.NotFound, await Status(() => client.KeyVaultOps.GetKeyVaultAsync("vault1")));
@@ -92,7 +93,7 @@ namespace Tests
         }
 
         [Fact]
-        public async Task RoleIsAssignedOnceAndAnUnknownRoleThrows()
+        public async Task EachRoleIsAssignedOnceAndAnUnknownRoleThrows()
         {
             using (var root = new StandInRoot())
             {
@@ -109,12 +110,13 @@ namespace Tests
                 var assignment = JObject.Parse(File.ReadAllText(Assert.Single(Directory.GetFiles(assignments))))["properties"];
                 Assert.Equal(Definitions + "Contributor", (string)assignment["roleDefinitionId"]);
 
-                // A principal assigned at the scope, whatever its role, gets nothing more.
+                // Another role is granted beside the first; a role the principal holds is not granted again.
                 await client.AuthorizationOps.AssignRoleToPrincipalAsync(scope, "Reader", "principal-1");
-                Assert.Single(Directory.GetFiles(assignments));
+                await client.AuthorizationOps.AssignRoleToPrincipalAsync(scope, "Contributor", "principal-1");
+                Assert.Equal(2, Directory.GetFiles(assignments).Length);
                 var error = await Assert.ThrowsAsync<Exception>(() => client.AuthorizationOps.AssignRoleToPrincipalAsync(scope, "Auditor", "principal-2"));
                 Assert.Contains("Auditor", error.Message);
-                Assert.Single(Directory.GetFiles(assignments));
+                Assert.Equal(2, Directory.GetFiles(assignments).Length);
             }
         }
     }

@@ -153,6 +153,10 @@ namespace Tests
                 Assert.Throws<MissingMemberException>(() => client.StorageOps);
                 Assert.Throws<MissingMemberException>(() => client.KeyVaultOps);
 
+                // A failed registration caches nothing, so the next read registers the providers.
+                System.IO.File.Delete(System.IO.Path.Combine(root.Folder, "management.azure.com/providers/Microsoft.Authorization.json"));
+                Assert.Throws<AggregateException>(() => client.ResourceGroupOps);
+                Provider(root, "Microsoft.Authorization");
                 Assert.Same(client.ResourceGroupOps, client.ResourceGroupOps);
                 foreach (var ns in new[] { "Microsoft.Storage", "Microsoft.KeyVault", "Microsoft.Authorization" })
                 {

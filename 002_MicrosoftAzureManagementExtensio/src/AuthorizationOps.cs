@@ -34,14 +34,6 @@ namespace Microsoft.Azure.ManagementExtensions
             // its own client with the same token.
             using (var client = NewAuthorizationManagementClient(accessToken, subscriptionId))
             {
-                // Any assignment the principal already holds at this scope counts, whatever its
-                // role, so a principal holding a different role here is not granted roleName.
-                var roleAssignment = await GetRoleAssignmentAsync(accessToken, subscriptionId, scope, principalObjectId);
-                if (roleAssignment != null)
-                {
-                    return;
-                }
-
                 var roleDefinitions = await FindRoleDefinitionAsync(accessToken, subscriptionId, scope, roleName);
                 // When several definitions share the name, the first one returned by the service
                 // is used.
@@ -51,6 +43,13 @@ namespace Microsoft.Azure.ManagementExtensions
                     // Throws before anything is created, so a missing role leaves the scope
                     // unchanged.
                     throw new Exception($"Role was not found: {roleName}");
+                }
+
+                // Only an assignment of this same role to the principal at this scope counts as done.
+                var roleAssignment = await GetRoleAssignmentAsync(accessToken, subscriptionId, scope, principalObjectId, roleDefinition.Id);
+                if (roleAssignment != null)
+                {
+                    return;
                 }
 
                 var roleAssignmentProperties = new RoleAssignmentProperties
@@ -99,7 +98,8 @@ namespace Microsoft.Azure.ManagementExtensions
             string accessToken,
             string subscriptionId,
             string scope,
-            string principalObjectId)
+            string principalObjectId,
+            string roleDefinitionId = null)
         {
             using (var client = NewAuthorizationManagementClient(accessToken, subscriptionId))
             {
@@ -119,9 +119,9 @@ namespace Microsoft.Azure.ManagementExtensions
                     page = await client.RoleAssignments.ListForScopeNextAsync(page.NextPageLink);
                 }
 
-                // Returns null when the principal has no assignment at the scope; callers treat
-                // null as "not yet assigned".
-                return result.FirstOrDefault();
+                // Returns null when the principal has no assignment (of roleDefinitionId, where
+                // given) at the scope; callers treat null as "not yet assigned".
+                return result.FirstOrDefault(a => roleDefinitionId == null || a.Properties.RoleDefinitionId == roleDefinitionId);
             }
         }
 

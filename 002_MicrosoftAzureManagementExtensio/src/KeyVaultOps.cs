@@ -104,7 +104,8 @@ namespace Microsoft.Azure.ManagementExtensions
                             }
                         }
                     },
-                    TenantId = tenant
+                    TenantId = tenant,
+                    Sku = new Sku(SkuName.Standard)
                 };
                 // CreateOrUpdate replaces an existing vault of the same name in the resource
                 // group, so its access rules end up as just this single entry.

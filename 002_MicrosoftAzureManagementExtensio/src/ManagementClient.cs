@@ -50,10 +50,12 @@ namespace Microsoft.Azure.ManagementExtensions
 
                 if (_resourceGroupOps == null)
                 {
-                    _resourceGroupOps = new ResourceGroupOps { Authenticator = Authenticator, SubscriptionId = SubscriptionId };
+                    var resourceGroupOps = new ResourceGroupOps { Authenticator = Authenticator, SubscriptionId = SubscriptionId };
 
-                    // Automatically attempt to register the known Resource Providers
-                    _resourceGroupOps.RegisterProvidersAsync(ProviderNames.ToList()).Wait();
+                    // Automatically attempt to register the known Resource Providers, off the caller's
+                    // synchronization context; the ops are cached only once that succeeded.
+                    Task.Run(() => resourceGroupOps.RegisterProvidersAsync(ProviderNames.ToList())).Wait();
+                    _resourceGroupOps = resourceGroupOps;
                 }
 
                 return _resourceGroupOps;

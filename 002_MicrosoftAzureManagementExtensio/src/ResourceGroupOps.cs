@@ -347,10 +347,9 @@ namespace Microsoft.Azure.ManagementExtensions
             {
                 client.SubscriptionId = subscriptionId;
 
-                // The Distinct below only removes duplicates within one provider; across providers
-                // this set uses default case-sensitive comparison. The same region spelled with
-                // different casing can appear twice.
-                var locationSet = new HashSet<string>();
+                // Like the Distinct below within one provider, this set compares regions across
+                // providers without regard to letter casing.
+                var locationSet = new HashSet<string>(StringComparer.InvariantCultureIgnoreCase);
 
                 var providers = await client.Providers.ListAsync();
 
