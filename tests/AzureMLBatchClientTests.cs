@@ -67,7 +67,7 @@ namespace Tests
             }
             Container.GetBlockBlobReference("model.ilearner").UploadText("learner");
             return Printed(() => update(new Uri(Endpoint), "api-key", Account, Key, "data", "new.csv", "current.csv", "retrain", "model.ilearner",
-                "Model [trained model]", "https://" + Account + ".blob.core.windows.net/", "data/model.ilearner", "?sp=r", isNewTenant));
+                "Model [trained model]", "data/model.ilearner", "https://" + Account + ".blob.core.windows.net/", "?sp=r", isNewTenant));
         }
 
         public string Backup(string name) => File.ReadAllText(Directory.GetFiles(Path.Combine(root.Folder, Account + ".blob.core.windows.net"), "*_" + name, SearchOption.AllDirectories).Single());
@@ -118,9 +118,8 @@ namespace Tests
                 Assert.Equal("workspaceToUse", Assert.Throws<ArgumentNullException>(() => new AzureMLBatchClient(null, "svc", "key")).ParamName);
                 Assert.Equal("mlServiceAPIKey", Assert.Throws<ArgumentNullException>(() => new AzureMLBatchClient(scene.Workspace, "svc", null)).ParamName);
                 Assert.Equal("mlServiceEndPointId", Assert.Throws<ArgumentNullException>(() => new AzureMLBatchClient(scene.Workspace, null, "key")).ParamName);
-                // The endpoint constructor logs a missing endpoint or key instead of throwing.
-                Assert.Null(Record.Exception(() => new AzureMLBatchClient((Uri)null, "key")));
-                Assert.Null(Record.Exception(() => new AzureMLBatchClient(new Uri(scene.Endpoint), "")));
+                Assert.Equal("endpointToUse", Assert.Throws<ArgumentNullException>(() => new AzureMLBatchClient((Uri)null, "key")).ParamName);
+                Assert.Equal("apiKey", Assert.Throws<ArgumentNullException>(() => new AzureMLBatchClient(new Uri(scene.Endpoint), "")).ParamName);
 
                 foreach (var client in new[] { new AzureMLBatchClient(new RuntimeClient(scene.Endpoint, "key")), new AzureMLBatchClient(new Uri(scene.Endpoint), "key") })
                 {
@@ -209,10 +208,11 @@ namespace Tests
                 Assert.Contains(OutputStrings.BetterAucScore, printed);
                 Assert.Contains("Successfully Patched", printed);
                 Assert.Equal(MLScene.Metric("0.91"), scene.Blob("current.csv"));
-                Assert.Equal(MLScene.Metric("0.91"), scene.Backup("current.csv"));
+                Assert.Equal(MLScene.Metric("0.85"), scene.Backup("current.csv"));
                 Assert.Equal("learner", scene.Backup("model.ilearner"));
                 var resource = scene.Patch["Resources"].Single();
                 Assert.Equal("Model [trained model]", (string)resource["Name"]);
+                Assert.Equal("https://" + scene.Account + ".blob.core.windows.net/", (string)resource["Location"]["BaseLocation"]);
                 Assert.Equal("data/model.ilearner", (string)resource["Location"]["RelativeLocation"]);
             }
         }
@@ -264,8 +264,8 @@ namespace Tests
 
                 Assert.Equal(0, client.ModelRetrainedStatus);
                 Assert.Contains("Failed with status code: NotFound", printed);
-                // The better metric is kept even though the service was not patched.
-                Assert.Equal(MLScene.Metric("0.91"), scene.Blob("current.csv"));
+                // The reference metric stays that of the deployed model.
+                Assert.Equal(MLScene.Metric("0.85"), scene.Blob("current.csv"));
             }
         }
 

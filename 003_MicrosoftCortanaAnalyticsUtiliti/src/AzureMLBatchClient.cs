@@ -116,9 +116,10 @@ namespace Microsoft.CortanaAnalyticsUtilities
             }
             catch (ArgumentNullException ex)
             {
-                // The exception is logged and not rethrown. The object is then created without a
-                // runtime client or endpoint.
+                // The exception is logged and rethrown, so no object is created without a runtime
+                // client or endpoint.
                 AzureMLBatchClient.Log.Error(ex.Message);
+                throw;
             }
         }
 
@@ -290,9 +291,9 @@ namespace Microsoft.CortanaAnalyticsUtilities
                         status.Details));
                     return false;
                 }
-                // Any state other than Failed reaches here and counts as success, including a
-                // Finished job whose results were just recorded.
-                return true;
+                // Only a Finished job, whose results were just recorded, counts as success; a
+                // cancelled one recorded none.
+                return status.JobState == JobState.Finished;
             }
             catch (ArgumentException ex)
             {
@@ -600,9 +601,8 @@ namespace Microsoft.CortanaAnalyticsUtilities
             // DateTime.UtcNow.ToString() in the current culture, so its format, and any characters
             // such as '/' or ':', depend on machine settings.
             CloudBlockBlob blockBlob3 = blobContainer.GetBlockBlobReference(DateTime.UtcNow.ToString() + "_" + blobName1);
-            // Although the target name is built from the existing metric's name, the content
-            // written is the newly retrained scores.
-            blockBlob3.UploadText(modelRetrainingAucScoreFileContent); //UploadText
+            // The backup named after the existing metric holds the existing scores.
+            blockBlob3.UploadText(sampleFileContents1); //UploadText
 
             CloudBlockBlob blockBlob4 = blobContainer.GetBlockBlobReference(DateTime.UtcNow.ToString() + "_" + retrainedName);
             blockBlob4.UploadText(retrainedilearner); //UploadText
@@ -616,30 +616,32 @@ namespace Microsoft.CortanaAnalyticsUtilities
             string[] columns = dataRow.Split(',');
             string aucScoreOfNewUpdatedFile = columns[4];
 
-            // Parsing uses the current culture. A value written as "0.87" therefore only parses as
-            // expected where the decimal separator is a dot.
+            // Parsing uses the invariant culture, so a value written as "0.87" parses the same
+            // whatever the machine's decimal separator.
             double aucScoreOfNewUpdatedModelFile = Convert.ToDouble(aucScoreOfNewUpdatedFile
-                , CultureInfo.CurrentCulture);
+                , CultureInfo.InvariantCulture);
             string[] lines1 = sampleFileContents1.Split('\n');
             string dataRow1 = lines1[1];
             string[] columns1 = dataRow1.Split(',');
             string aucScoreOfExistingFiles = columns1[4];
 
             double aucScoreOfExistingModelFiles = Convert.ToDouble(aucScoreOfExistingFiles
-                , CultureInfo.CurrentCulture);
+                , CultureInfo.InvariantCulture);
             // The model is swapped only on a strictly higher score. A tie or a lower score leaves
             // the current metric file and the deployed model untouched.
             if (aucScoreOfNewUpdatedModelFile > aucScoreOfExistingModelFiles)
             {
-                // Overwrites the reference metric file with the new scores, so the next retraining
-                // is compared against this run.
                 CloudBlockBlob blockBlob5 = blobContainer.GetBlockBlobReference(blobName1);
-                blockBlob5.UploadText(modelRetrainingAucScoreFileContent); //UploadText
                 Console.WriteLine(OutputStrings.BetterAucScore);
 
                 // Blocks until the PATCH completes. ModelRetrainedStatus is set to 1 only if the
-                // service answers with a success code.
-                InvokeService(url, apiKey, strAccount, key, ContainerName, striLearnerReTrain, ModelName, strRelativePath, strStorageAcc, strSasToken).Wait();
+                // service answers with a success code; only then is the reference metric file
+                // overwritten with the new scores, so the next retraining is compared against the
+                // deployed model.
+                if (InvokeService(url, apiKey, strAccount, key, ContainerName, striLearnerReTrain, ModelName, strRelativePath, strStorageAcc, strSasToken).Result)
+                {
+                    blockBlob5.UploadText(modelRetrainingAucScoreFileContent); //UploadText
+                }
             }
             else if (aucScoreOfExistingModelFiles == aucScoreOfNewUpdatedModelFile)
             {
@@ -651,7 +653,7 @@ namespace Microsoft.CortanaAnalyticsUtilities
             }
         }
 
-        private async Task InvokeService(Uri url, string apiKey, string strAccount, string key, string containerName, string striLearnerReTrain, string ModelName, string strRelativePath, string strStorageAcc, string strSasToken)
+        private async Task<bool> InvokeService(Uri url, string apiKey, string strAccount, string key, string containerName, string striLearnerReTrain, string ModelName, string strRelativePath, string strStorageAcc, string strSasToken)
         {
             // Read but not used in this method.
             NameValueCollection appSettings = ConfigurationManager.AppSettings;
@@ -660,8 +662,8 @@ namespace Microsoft.CortanaAnalyticsUtilities
             var cloudBlobClient = account.CreateCloudBlobClient();
             CloudBlobContainer blobContainer = cloudBlobClient.GetContainerReference(containerName);
 
-            string BaseLocation = strRelativePath;
-            string RelativeLocation = strStorageAcc;
+            string BaseLocation = strStorageAcc;
+            string RelativeLocation = strRelativePath;
             string SasBlobToken = strSasToken;
 
             // Only one resource is replaced per call. Name must match the trainable resource name
@@ -696,6 +698,8 @@ namespace Microsoft.CortanaAnalyticsUtilities
                         string responseContent = await response.Content.ReadAsStringAsync();
                         Console.WriteLine(responseContent);
                     }
+
+                    return response.IsSuccessStatusCode;
                 }
             }
         }

@@ -60,8 +60,8 @@ namespace Microsoft.CortanaAnalyticsUtilities
         /// <param name="apiKey">API key for AML endpoint.</param>
         public AzureMLBatchClient(Uri endpointToUse, string apiKey)
         {
-            // Null arguments are logged and swallowed here instead of thrown. The object is still
-            // constructed, with m_runtimeClient left null.
+            // Null arguments are logged and then thrown again, so no client is built without a
+            // runtime client.
             try
             {
                 Uri endPoint;
@@ -87,6 +87,7 @@ namespace Microsoft.CortanaAnalyticsUtilities
             catch (ArgumentNullException e)
             {
                 Log.Error(e.Message);
+                throw;
             }
         }
 
@@ -106,7 +107,7 @@ namespace Microsoft.CortanaAnalyticsUtilities
             string regionLocationToUse = USSOUTHCENTRAL_AML_URL_HEADER,
             Logger logger = null)
         {
-            // Unlike the URI constructor, this one throws on null arguments. An empty string
+            // Like the URI constructor, this one throws on null arguments. An empty string
             // passes the checks.
             if (workspaceToUse == null)
             {
@@ -244,8 +245,8 @@ namespace Microsoft.CortanaAnalyticsUtilities
                     return false;
                 }
 
-                // Any end state other than Failed, not only Finished, returns true.
-                return true;
+                // Only a Finished job returns true; a cancelled one recorded no results.
+                return status.JobState == JobState.Finished;
             }
             catch (ArgumentException e)
             {
@@ -472,10 +473,10 @@ namespace Microsoft.CortanaAnalyticsUtilities
             var statusText = statusBlob.DownloadText();
             // The backup name is prefixed with DateTime.UtcNow.ToString(), which follows the
             // current culture's format. The same file uploaded twice within one second maps to the
-            // same name and is overwritten. This blob receives the new run's metric text.
+            // same name and is overwritten. This blob receives the existing metric text.
             var backUpIlearnBlob = blobContainer.GetBlockBlobReference(DateTime.UtcNow.ToString() + "_" + existingStatusCsv);
 
-            backUpIlearnBlob.UploadText(newMetricOutput);
+            backUpIlearnBlob.UploadText(statusText);
 
             // The backup of the learner file is taken before any comparison, so it exists whatever
             // the outcome.
@@ -498,16 +499,17 @@ namespace Microsoft.CortanaAnalyticsUtilities
             {
                 // patching operations regarding retrained model.
                 var lblob = blobContainer.GetBlockBlobReference(existingStatusCsv);
-                // The new metric text is written over the existing metric blob before the service
-                // is patched. Later runs then compare against this score even if the PATCH call
-                // fails.
-                lblob.UploadText(newMetricOutput);
                 Console.WriteLine(OutputStrings.BetterAucScore);
 
-                // Wait() blocks until the PATCH finishes. Any exception thrown inside
-                // InvokeService reaches the caller wrapped in an AggregateException.
-                InvokeService(url, apiKey, strAccount, key,
-                ContainerName, striLearnerReTrain, ModelName, strRelativePath, strStorageAcc, strSasToken).Wait();
+                // Result blocks until the PATCH finishes. Any exception thrown inside
+                // InvokeService reaches the caller wrapped in an AggregateException. The new metric
+                // text is written over the existing metric blob only once the service is patched,
+                // so later runs compare against the deployed model's score.
+                if (InvokeService(url, apiKey, strAccount, key,
+                ContainerName, striLearnerReTrain, ModelName, strRelativePath, strStorageAcc, strSasToken).Result)
+                {
+                    lblob.UploadText(newMetricOutput);
+                }
             }
             // retrained model rejected because of their equivalent accuracy.
             else if (existingAuc == newAuc)
@@ -520,7 +522,7 @@ namespace Microsoft.CortanaAnalyticsUtilities
             }
         }
 
-        private async System.Threading.Tasks.Task InvokeService(Uri url, string apiKey,
+        private async System.Threading.Tasks.Task<bool> InvokeService(Uri url, string apiKey,
             string strAccount, string key, string containerName, string striLearnerReTrain, string ModelName, 
             string strRelativePath, string strStorageAcc, string strSasToken)
         {
@@ -548,8 +550,8 @@ namespace Microsoft.CortanaAnalyticsUtilities
                         Name = ModelName,
                         Location = new AzureBlobDataReference
                         {
-                            BaseLocation = prefix,
-                            RelativeLocation = acc,
+                            BaseLocation = acc,
+                            RelativeLocation = prefix,
                             SasBlobToken = sasToken
                         }
                     }
@@ -580,12 +582,13 @@ namespace Microsoft.CortanaAnalyticsUtilities
                     else
                     {
                         // A failed status code is only written to the console. No exception is
-                        // raised, so the caller cannot tell failure from success except by
-                        // ModelRetrainedStatus.
+                        // raised; the caller learns of it from the returned false.
                         Console.WriteLine(string.Format(CultureInfo.CurrentCulture, "Failed with status code: {0}", response.StatusCode));
                         var responseContent = await response.Content.ReadAsStringAsync();
                         Console.WriteLine(responseContent);
                     }
+
+                    return response.IsSuccessStatusCode;
                 }
             }
         }

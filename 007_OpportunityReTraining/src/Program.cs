@@ -53,7 +53,7 @@ namespace OpportunityReTraining
                 bool isNewTenant = !container.GetBlockBlobReference(referenceMetricFile).Exists();
                 client.RunUpdateResource(new Uri((string)settings["UpdateResourceUrl"]), (string)settings["UpdateResourceApiKey"],
                     arguments.CustomerStorageName, storageKey, containerName, metricFile, referenceMetricFile, learnerFile, learnerFile,
-                    (string)settings["ModelName"], learner.BaseLocation, learner.RelativeLocation, learner.SasBlobToken, isNewTenant);
+                    (string)settings["ModelName"], learner.RelativeLocation, learner.BaseLocation, learner.SasBlobToken, isNewTenant);
                 Console.WriteLine(client.ModelRetrainedStatus == 1 ? "The model was retrained and patched." : "The model was left as it was.");
                 return 0;
             }
