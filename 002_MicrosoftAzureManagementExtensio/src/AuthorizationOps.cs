@@ -17,11 +17,11 @@ namespace Microsoft.Azure.ManagementExtensions
         public string SubscriptionId { get; set; }
 
         /// <summary>
-        /// Blocks on .Result to get the token before awaiting, so the calling thread waits on
+        /// Awaits the token before the assignment, so the calling thread is not blocked on
         /// authentication.
         /// </summary>
         public async Task AssignRoleToPrincipalAsync(string scope, string roleName, string principal) =>
-            await AssignRoleToPrincipalAsync(Authenticator.Authenticate("https://management.core.windows.net/").Result.AccessToken, SubscriptionId, scope, roleName, principal);
+            await AssignRoleToPrincipalAsync((await Authenticator.Authenticate("https://management.core.windows.net/")).AccessToken, SubscriptionId, scope, roleName, principal);
 
         public static async Task AssignRoleToPrincipalAsync(
             string accessToken,
