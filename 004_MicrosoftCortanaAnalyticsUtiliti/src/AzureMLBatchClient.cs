@@ -7,7 +7,6 @@ using Microsoft.WindowsAzure.Storage.Blob;
 using Newtonsoft.Json;
 using System;
 using System.Collections.Generic;
-using System.Configuration;
 using System.Globalization;
 using System.Net.Http;
 using System.Net.Http.Headers;
@@ -64,24 +63,20 @@ namespace Microsoft.CortanaAnalyticsUtilities
             // runtime client.
             try
             {
-                Uri endPoint;
-                string key = string.Empty;
                 if (endpointToUse == null)
                 {
                     throw new ArgumentNullException("endpointToUse");
                 }
 
-                endPoint = endpointToUse;
                 // An empty key is rejected as well as a null one.
                 if (string.IsNullOrEmpty(apiKey))
                 {
                     throw new ArgumentNullException("apiKey");
                 }
 
-                key = apiKey;
-                m_endPointURI = endPoint.ToString();
+                m_endPointURI = endpointToUse.ToString();
                 m_redirectLogger = new AzureMLRedirectLogger();
-                m_mlServiceAPIKey = key;
+                m_mlServiceAPIKey = apiKey;
                 m_runtimeClient = new RuntimeClient(m_endPointURI, m_mlServiceAPIKey, null, m_redirectLogger);
             }
             catch (ArgumentNullException e)
@@ -158,14 +153,11 @@ namespace Microsoft.CortanaAnalyticsUtilities
         {
             try
             {
-                Uri inputFileLocationWithAuthentication;
-                Dictionary<string, Uri> outputFileName = new Dictionary<string, Uri>();
                 if (fullPathForInputWithSas == null)
                 {
                     throw new ArgumentNullException("fullPathForInputWithSas");
                 }
 
-                inputFileLocationWithAuthentication = fullPathForInputWithSas;
                 // An empty map is rejected as well, so the job always has at least one named
                 // output.
                 if (outputLocations == null || outputLocations.Count == 0)
@@ -173,15 +165,14 @@ namespace Microsoft.CortanaAnalyticsUtilities
                     throw new ArgumentNullException("outputLocations");
                 }
 
-                outputFileName = outputLocations;
-                BlobReference inputBlob = BlobReference.CreateFromSasBlobUri(inputFileLocationWithAuthentication);
+                BlobReference inputBlob = BlobReference.CreateFromSasBlobUri(fullPathForInputWithSas);
                 Dictionary<string, BlobReference> outputBlob = new Dictionary<string, BlobReference>();
 
-                foreach (string key in outputFileName.Keys)
+                foreach (string key in outputLocations.Keys)
                 {
                     // Each key is the output name the service fills in. Every URI must carry a SAS
                     // token for CreateFromSasBlobUri.
-                    outputBlob[key] = BlobReference.CreateFromSasBlobUri(outputFileName[key]);
+                    outputBlob[key] = BlobReference.CreateFromSasBlobUri(outputLocations[key]);
                 }
                 
                 return this.ExecuteBatchJob(inputBlob, outputBlob, globalParams);
@@ -353,23 +344,23 @@ namespace Microsoft.CortanaAnalyticsUtilities
                 blobAccessPolicyForOutput.SharedAccessStartTime = new DateTimeOffset(DateTime.UtcNow.AddMinutes(-5));
                 blobAccessPolicyForOutput.SharedAccessExpiryTime = new DateTimeOffset(DateTime.UtcNow.AddHours(24));
 
-                SharedAccessBlobPolicy blobAccessPolicyForErrorOutput = new SharedAccessBlobPolicy();
-                blobAccessPolicyForErrorOutput.Permissions = SharedAccessBlobPermissions.Add |
+                SharedAccessBlobPolicy blobAccessPolicyForMetricOutput = new SharedAccessBlobPolicy();
+                blobAccessPolicyForMetricOutput.Permissions = SharedAccessBlobPermissions.Add |
                     SharedAccessBlobPermissions.Create | SharedAccessBlobPermissions.Read | SharedAccessBlobPermissions.Write;
-                blobAccessPolicyForErrorOutput.SharedAccessStartTime = new DateTimeOffset(DateTime.UtcNow.AddMinutes(-5));
-                blobAccessPolicyForErrorOutput.SharedAccessExpiryTime = new DateTimeOffset(DateTime.UtcNow.AddHours(24));
+                blobAccessPolicyForMetricOutput.SharedAccessStartTime = new DateTimeOffset(DateTime.UtcNow.AddMinutes(-5));
+                blobAccessPolicyForMetricOutput.SharedAccessExpiryTime = new DateTimeOffset(DateTime.UtcNow.AddHours(24));
 
                 CloudBlockBlob inputCloudBlockBlob = tempCloudBlobContainer.GetBlockBlobReference(inputFileName);
                 string sharedAccessSignatureOfInputBlob = inputCloudBlockBlob.GetSharedAccessSignature(blobAccessPolicyForInput);
                 CloudBlockBlob ilearnerCloudBlockBlob = tempCloudBlobContainer.GetBlockBlobReference(iLearnerFile);
                 string sharedAccessSignatureOfOutputBlob = ilearnerCloudBlockBlob.GetSharedAccessSignature(blobAccessPolicyForOutput);
                 CloudBlockBlob metricCloudBlockBlob = tempCloudBlobContainer.GetBlockBlobReference(PerfMetricFile);
-                string sharedAccessSignatureOfErrorBlob = metricCloudBlockBlob.GetSharedAccessSignature(blobAccessPolicyForErrorOutput);
+                string sharedAccessSignatureOfMetricBlob = metricCloudBlockBlob.GetSharedAccessSignature(blobAccessPolicyForMetricOutput);
 
                 Dictionary<string, Uri> outputBlobAndLocation = new Dictionary<string, Uri>();
                 // In training jobs "output1" is the performance metric file and "output2" is the
                 // trained learner. The names must match the outputs the service produces.
-                outputBlobAndLocation["output1"] = new Uri(metricCloudBlockBlob.Uri.ToString() + sharedAccessSignatureOfErrorBlob);
+                outputBlobAndLocation["output1"] = new Uri(metricCloudBlockBlob.Uri.ToString() + sharedAccessSignatureOfMetricBlob);
                 outputBlobAndLocation["output2"] = new Uri(ilearnerCloudBlockBlob.Uri.ToString() + sharedAccessSignatureOfOutputBlob);
 
                 Uri inputBlobLocationWithSasToken = new Uri(inputCloudBlockBlob.Uri.ToString() + sharedAccessSignatureOfInputBlob);
@@ -455,32 +446,27 @@ namespace Microsoft.CortanaAnalyticsUtilities
             CloudStorageAccount cloudStorageAccount = new CloudStorageAccount(storageCredentials, true);
             CloudBlobClient blobClient = cloudStorageAccount.CreateCloudBlobClient();
             var blobContainer = blobClient.GetContainerReference(ContainerName);
-            var newStatusCsv = newFile;
 
             // Get value from new AML run
-            var blob = blobContainer.GetBlockBlobReference(newStatusCsv);
-            var newMetricOutput = blob.DownloadText();
+            var newMetricBlob = blobContainer.GetBlockBlobReference(newFile);
+            var newMetricOutput = newMetricBlob.DownloadText();
 
-            var existingStatusCsv = existingMetric;
-            var isLearnerLoation = newiLearnerFile;
-
-            var learnerBlob = blobContainer.GetBlockBlobReference(isLearnerLoation);
-            var iLearnerFileName = isLearnerLoation;
+            var learnerBlob = blobContainer.GetBlockBlobReference(newiLearnerFile);
             var iLearnerText = learnerBlob.DownloadText();
 
-            var statusBlob = blobContainer.GetBlockBlobReference(existingStatusCsv);
+            var statusBlob = blobContainer.GetBlockBlobReference(existingMetric);
 
             var statusText = statusBlob.DownloadText();
             // The backup name is prefixed with DateTime.UtcNow.ToString(), which follows the
             // current culture's format. The same file uploaded twice within one second maps to the
             // same name and is overwritten. This blob receives the existing metric text.
-            var backUpIlearnBlob = blobContainer.GetBlockBlobReference(DateTime.UtcNow.ToString() + "_" + existingStatusCsv);
+            var backUpMetricBlob = blobContainer.GetBlockBlobReference(DateTime.UtcNow.ToString() + "_" + existingMetric);
 
-            backUpIlearnBlob.UploadText(statusText);
+            backUpMetricBlob.UploadText(statusText);
 
             // The backup of the learner file is taken before any comparison, so it exists whatever
             // the outcome.
-            var backUpBlob = blobContainer.GetBlockBlobReference(DateTime.UtcNow.ToString() + "_" + iLearnerFileName);
+            var backUpBlob = blobContainer.GetBlockBlobReference(DateTime.UtcNow.ToString() + "_" + newiLearnerFile);
 
             backUpBlob.UploadText(iLearnerText);
 
@@ -498,7 +484,6 @@ namespace Microsoft.CortanaAnalyticsUtilities
             if (newAuc > existingAuc)
             {
                 // patching operations regarding retrained model.
-                var lblob = blobContainer.GetBlockBlobReference(existingStatusCsv);
                 Console.WriteLine(OutputStrings.BetterAucScore);
 
                 // Result blocks until the PATCH finishes. Any exception thrown inside
@@ -508,7 +493,7 @@ namespace Microsoft.CortanaAnalyticsUtilities
                 if (InvokeService(url, apiKey, strAccount, key,
                 ContainerName, striLearnerReTrain, ModelName, strRelativePath, strStorageAcc, strSasToken).Result)
                 {
-                    lblob.UploadText(newMetricOutput);
+                    statusBlob.UploadText(newMetricOutput);
                 }
             }
             // retrained model rejected because of their equivalent accuracy.
@@ -522,23 +507,10 @@ namespace Microsoft.CortanaAnalyticsUtilities
             }
         }
 
-        private async System.Threading.Tasks.Task<bool> InvokeService(Uri url, string apiKey,
+        private async Task<bool> InvokeService(Uri url, string apiKey,
             string strAccount, string key, string containerName, string striLearnerReTrain, string ModelName, 
             string strRelativePath, string strStorageAcc, string strSasToken)
         {
-            // The patch body takes its locations from the arguments, not from configuration.
-            var appSettings = ConfigurationManager.AppSettings;
-            StorageCredentials storageCredentials =
-            new StorageCredentials(strAccount, key);
-            CloudStorageAccount cloudStorageAccount =
-            new CloudStorageAccount(storageCredentials, true);
-            CloudBlobClient blobClient = cloudStorageAccount.CreateCloudBlobClient();
-            var blobContainer = blobClient.GetContainerReference(containerName);
-
-            string prefix = strRelativePath;
-            string acc = strStorageAcc;
-            string sasToken = strSasToken;
-
             ResourceLocations resourceLocations = new ResourceLocations
             {
                 Resources = new ResourceLocation[]
@@ -550,9 +522,9 @@ namespace Microsoft.CortanaAnalyticsUtilities
                         Name = ModelName,
                         Location = new AzureBlobDataReference
                         {
-                            BaseLocation = acc,
-                            RelativeLocation = prefix,
-                            SasBlobToken = sasToken
+                            BaseLocation = strStorageAcc,
+                            RelativeLocation = strRelativePath,
+                            SasBlobToken = strSasToken
                         }
                     }
                 }
@@ -603,13 +575,11 @@ namespace Microsoft.CortanaAnalyticsUtilities
             CloudStorageAccount cloudStorageAccount = new CloudStorageAccount(storageCredentials, true);
             CloudBlobClient blobClient = cloudStorageAccount.CreateCloudBlobClient();
             var blobContainer = blobClient.GetContainerReference(ContainerName);
-            var isLearnerLoation = newiLearnerFile;
 
-            var learnerBlob = blobContainer.GetBlockBlobReference(isLearnerLoation);
-            var iLearnerFileName = isLearnerLoation;
+            var learnerBlob = blobContainer.GetBlockBlobReference(newiLearnerFile);
             var iLearnerText = learnerBlob.DownloadText();
             
-            var backUpBlob = blobContainer.GetBlockBlobReference(DateTime.UtcNow.ToString() + "_" + iLearnerFileName);
+            var backUpBlob = blobContainer.GetBlockBlobReference(DateTime.UtcNow.ToString() + "_" + newiLearnerFile);
 
             backUpBlob.UploadText(iLearnerText);
 
