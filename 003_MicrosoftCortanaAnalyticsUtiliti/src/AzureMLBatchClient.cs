@@ -12,8 +12,6 @@ using System.Globalization;
 using Newtonsoft.Json;
 using System.Net.Http;
 using System.Net.Http.Headers;
-using System.Configuration;
-using System.Collections.Specialized;
 using System.Threading.Tasks;
 
 namespace Microsoft.CortanaAnalyticsUtilities
@@ -85,17 +83,10 @@ namespace Microsoft.CortanaAnalyticsUtilities
         {
             try
             {
-                Uri endpoint;
-
-                string key = string.Empty;
                 if (endpointToUse == null)
                 {
                     // Don't allow null values, throw an exception.
                     throw new ArgumentNullException("endpointToUse");
-                }
-                else
-                {
-                    endpoint = endpointToUse;
                 }
 
                 // Unlike the other checks, an empty key is rejected here, not just a null one.
@@ -104,13 +95,9 @@ namespace Microsoft.CortanaAnalyticsUtilities
                     // Don't allow null values, throw an exception.
                     throw new ArgumentNullException("apiKey");
                 }
-                else
-                {
-                    key = apiKey;
-                }
-                this.m_endPointURI = endpoint.ToString();
+                this.m_endPointURI = endpointToUse.ToString();
                 this.m_redirectLogger = new AzureMLRedirectLogger();
-                this.m_mlServiceAPIKey = key;
+                this.m_mlServiceAPIKey = apiKey;
                 this.m_runtimeClient = new RuntimeClient(m_endPointURI, m_mlServiceAPIKey, logger: this.m_redirectLogger);
 
             }
@@ -175,8 +162,7 @@ namespace Microsoft.CortanaAnalyticsUtilities
             // Returns a copy so callers can't change the stored map. This expects a finished job
             // to have set the field first: while it is still null, the Dictionary copy constructor
             // throws ArgumentNullException.
-            var temp = new Dictionary<string, Uri>(m_outputBlobLocations);
-            return temp;
+            return new Dictionary<string, Uri>(m_outputBlobLocations);
         }
         /// <summary>
         /// Launch the batch job againt the published experiment. (This is the mist basic version of the caller)
@@ -188,16 +174,9 @@ namespace Microsoft.CortanaAnalyticsUtilities
         {
             try
             {
-                Uri inputBlob;
-                Dictionary<string, Uri> outputBlobs = new Dictionary<string, Uri>();
-
                 if (fullPathForInputWithSas == null)
                 {
                     throw new ArgumentNullException("fullPathForInputWithSas");
-                }
-                else
-                {
-                    inputBlob = fullPathForInputWithSas;
                 }
                 // An empty map is rejected as well as null, because the job needs at least one
                 // output target.
@@ -205,19 +184,15 @@ namespace Microsoft.CortanaAnalyticsUtilities
                 {
                     throw new ArgumentNullException("outputLocations");
                 }
-                else
-                {
-                    outputBlobs = outputLocations;
-                }
 
-                BlobReference input = BlobReference.CreateFromSasBlobUri(inputBlob);
+                BlobReference input = BlobReference.CreateFromSasBlobUri(fullPathForInputWithSas);
 
                 Dictionary<string, BlobReference> outputs = new Dictionary<string, BlobReference>();
                 // Each output link must already carry its SAS token, since the blob reference is
                 // built from that link alone.
-                foreach (var key in outputBlobs.Keys)
+                foreach (var key in outputLocations.Keys)
                 {
-                    outputs[key] = BlobReference.CreateFromSasBlobUri(outputBlobs[key]);
+                    outputs[key] = BlobReference.CreateFromSasBlobUri(outputLocations[key]);
                 }
 
                 return this.ExecuteBatchJob(input, outputs, globalParams);
@@ -247,9 +222,9 @@ namespace Microsoft.CortanaAnalyticsUtilities
             };
             AzureMLBatchClient.Log.Debug("Asking AML to run a batch job with the following parameters:");
             AzureMLBatchClient.Log.Debug("    Input Blob:" + inputBlob.BaseLocation + inputBlob.RelativeLocation);
-            foreach (var x in outputLocations.Keys)
+            foreach (var outputName in outputLocations.Keys)
             {
-                AzureMLBatchClient.Log.Debug("    Output named: " + x + " blob: " + outputLocations[x].BaseLocation + outputLocations[x].RelativeLocation);
+                AzureMLBatchClient.Log.Debug("    Output named: " + outputName + " blob: " + outputLocations[outputName].BaseLocation + outputLocations[outputName].RelativeLocation);
             }
             // Parameters given to the constructor take precedence. When they are set, the
             // globalParams passed to this call are ignored entirely, not merged.
@@ -378,12 +353,12 @@ namespace Microsoft.CortanaAnalyticsUtilities
                 // could be rejected as not yet valid.
                 policyReadAccess.SharedAccessStartTime = new DateTimeOffset(DateTime.UtcNow.AddMinutes(-5));
 
-                var policyWriteReadAccess = new SharedAccessBlobPolicy();
+                var policyWriteAccess = new SharedAccessBlobPolicy();
                 // The output link grants write, add and create but no read, so the same link can't
                 // be used to download the results.
-                policyWriteReadAccess.Permissions = SharedAccessBlobPermissions.Write | SharedAccessBlobPermissions.Add | SharedAccessBlobPermissions.Create;
-                policyWriteReadAccess.SharedAccessExpiryTime = new DateTimeOffset(DateTime.UtcNow.AddHours(24));
-                policyWriteReadAccess.SharedAccessStartTime = new DateTimeOffset(DateTime.UtcNow.AddMinutes(-5));
+                policyWriteAccess.Permissions = SharedAccessBlobPermissions.Write | SharedAccessBlobPermissions.Add | SharedAccessBlobPermissions.Create;
+                policyWriteAccess.SharedAccessExpiryTime = new DateTimeOffset(DateTime.UtcNow.AddHours(24));
+                policyWriteAccess.SharedAccessStartTime = new DateTimeOffset(DateTime.UtcNow.AddMinutes(-5));
 
                 //create a blob
                 CloudBlockBlob inputBlockBlob = tempCloudBlobContainer.GetBlockBlobReference(inputPreferredName + guid + fileSuffix);
@@ -395,7 +370,7 @@ namespace Microsoft.CortanaAnalyticsUtilities
                 CloudBlockBlob outputBlockBlob = tempCloudBlobContainer.GetBlockBlobReference(outputPreferredName + guid + fileSuffix);
 
                 //get the SAS for the blob
-                string sasContainerTokenOutput = outputBlockBlob.GetSharedAccessSignature(policyWriteReadAccess);
+                string sasContainerTokenOutput = outputBlockBlob.GetSharedAccessSignature(policyWriteAccess);
 
                 Dictionary<string, Uri> OutputLocationWithSasToken = new Dictionary<string, Uri>();
 
@@ -447,10 +422,10 @@ namespace Microsoft.CortanaAnalyticsUtilities
                 policyWriteReadAccess.SharedAccessExpiryTime = new DateTimeOffset(DateTime.UtcNow.AddHours(24));
                 policyWriteReadAccess.SharedAccessStartTime = new DateTimeOffset(DateTime.UtcNow.AddMinutes(-5));
 
-                var policyWriteReadAccess1 = new SharedAccessBlobPolicy();
-                policyWriteReadAccess1.Permissions = SharedAccessBlobPermissions.Read | SharedAccessBlobPermissions.Write | SharedAccessBlobPermissions.Add | SharedAccessBlobPermissions.Create;
-                policyWriteReadAccess1.SharedAccessExpiryTime = new DateTimeOffset(DateTime.UtcNow.AddHours(24));
-                policyWriteReadAccess1.SharedAccessStartTime = new DateTimeOffset(DateTime.UtcNow.AddMinutes(-5));
+                var policyMetricWriteReadAccess = new SharedAccessBlobPolicy();
+                policyMetricWriteReadAccess.Permissions = SharedAccessBlobPermissions.Read | SharedAccessBlobPermissions.Write | SharedAccessBlobPermissions.Add | SharedAccessBlobPermissions.Create;
+                policyMetricWriteReadAccess.SharedAccessExpiryTime = new DateTimeOffset(DateTime.UtcNow.AddHours(24));
+                policyMetricWriteReadAccess.SharedAccessStartTime = new DateTimeOffset(DateTime.UtcNow.AddMinutes(-5));
 
                 //create a blob
                 CloudBlockBlob inputBlockBlob = tempCloudBlobContainer.GetBlockBlobReference(inputFileName);
@@ -468,7 +443,7 @@ namespace Microsoft.CortanaAnalyticsUtilities
                 CloudBlockBlob MetricBlockBlob = tempCloudBlobContainer.GetBlockBlobReference(PerfMetricFile);
 
                 //get the SAS for the blob
-                string sasContainerTokenOutput1 = MetricBlockBlob.GetSharedAccessSignature(policyWriteReadAccess1);
+                string sasContainerTokenMetric = MetricBlockBlob.GetSharedAccessSignature(policyMetricWriteReadAccess);
 
                 Dictionary<string, Uri> outputLocationWithSasToken = new Dictionary<string, Uri>();
 
@@ -476,7 +451,7 @@ namespace Microsoft.CortanaAnalyticsUtilities
                 // must match the training experiment's output names.
                 outputLocationWithSasToken["output1"] =
                     //here's the actual location for the blob w SAS
-                    new Uri(MetricBlockBlob.Uri.ToString() + sasContainerTokenOutput1);
+                    new Uri(MetricBlockBlob.Uri.ToString() + sasContainerTokenMetric);
 
                 outputLocationWithSasToken["output2"] =
                     //here's the actual location for the blob w SAS
@@ -577,35 +552,27 @@ namespace Microsoft.CortanaAnalyticsUtilities
 
             CloudBlobContainer blobContainer = cloudBlobClient.GetContainerReference(ContainerName);
 
-            String blobName = newFile;
+            CloudBlockBlob newMetricBlob = blobContainer.GetBlockBlobReference(newFile);
 
-            CloudBlockBlob blockBlob = blobContainer.GetBlockBlobReference(blobName);
+            string modelRetrainingAucScoreFileContent = newMetricBlob.DownloadText();
 
-            string modelRetrainingAucScoreFileContent = blockBlob.DownloadText();
+            CloudBlockBlob retrainedBlockBlob = blobContainer.GetBlockBlobReference(newiLearnerFile);
 
-            string blobName1 = existingMetric;
+            string retrainedilearner = retrainedBlockBlob.DownloadText();
 
-            string blobName2 = newiLearnerFile;
+            CloudBlockBlob existingMetricBlob = blobContainer.GetBlockBlobReference(existingMetric);
 
-            CloudBlockBlob retrainedblockBlob = blobContainer.GetBlockBlobReference(blobName2);
-
-            string retrainedName = blobName2;
-
-            string retrainedilearner = retrainedblockBlob.DownloadText();
-
-            CloudBlockBlob blockBlob1 = blobContainer.GetBlockBlobReference(blobName1);
-
-            string sampleFileContents1 = blockBlob1.DownloadText();
+            string existingMetricContent = existingMetricBlob.DownloadText();
 
             // Keeps a timestamped copy before any comparison. The name comes from
             // DateTime.UtcNow.ToString() in the current culture, so its format, and any characters
             // such as '/' or ':', depend on machine settings.
-            CloudBlockBlob blockBlob3 = blobContainer.GetBlockBlobReference(DateTime.UtcNow.ToString() + "_" + blobName1);
+            CloudBlockBlob metricBackupBlob = blobContainer.GetBlockBlobReference(DateTime.UtcNow.ToString() + "_" + existingMetric);
             // The backup named after the existing metric holds the existing scores.
-            blockBlob3.UploadText(sampleFileContents1); //UploadText
+            metricBackupBlob.UploadText(existingMetricContent);
 
-            CloudBlockBlob blockBlob4 = blobContainer.GetBlockBlobReference(DateTime.UtcNow.ToString() + "_" + retrainedName);
-            blockBlob4.UploadText(retrainedilearner); //UploadText
+            CloudBlockBlob learnerBackupBlob = blobContainer.GetBlockBlobReference(DateTime.UtcNow.ToString() + "_" + newiLearnerFile);
+            learnerBackupBlob.UploadText(retrainedilearner);
 
             // The metric file is read as CSV with a header on line 0. Only the first data row
             // counts, and the score sits in its fifth column. For example, a row "a,b,c,d,0.87"
@@ -620,10 +587,10 @@ namespace Microsoft.CortanaAnalyticsUtilities
             // whatever the machine's decimal separator.
             double aucScoreOfNewUpdatedModelFile = Convert.ToDouble(aucScoreOfNewUpdatedFile
                 , CultureInfo.InvariantCulture);
-            string[] lines1 = sampleFileContents1.Split('\n');
-            string dataRow1 = lines1[1];
-            string[] columns1 = dataRow1.Split(',');
-            string aucScoreOfExistingFiles = columns1[4];
+            string[] existingLines = existingMetricContent.Split('\n');
+            string existingDataRow = existingLines[1];
+            string[] existingColumns = existingDataRow.Split(',');
+            string aucScoreOfExistingFiles = existingColumns[4];
 
             double aucScoreOfExistingModelFiles = Convert.ToDouble(aucScoreOfExistingFiles
                 , CultureInfo.InvariantCulture);
@@ -631,7 +598,6 @@ namespace Microsoft.CortanaAnalyticsUtilities
             // the current metric file and the deployed model untouched.
             if (aucScoreOfNewUpdatedModelFile > aucScoreOfExistingModelFiles)
             {
-                CloudBlockBlob blockBlob5 = blobContainer.GetBlockBlobReference(blobName1);
                 Console.WriteLine(OutputStrings.BetterAucScore);
 
                 // Blocks until the PATCH completes. ModelRetrainedStatus is set to 1 only if the
@@ -640,7 +606,7 @@ namespace Microsoft.CortanaAnalyticsUtilities
                 // deployed model.
                 if (InvokeService(url, apiKey, strAccount, key, ContainerName, striLearnerReTrain, ModelName, strRelativePath, strStorageAcc, strSasToken).Result)
                 {
-                    blockBlob5.UploadText(modelRetrainingAucScoreFileContent); //UploadText
+                    existingMetricBlob.UploadText(modelRetrainingAucScoreFileContent);
                 }
             }
             else if (aucScoreOfExistingModelFiles == aucScoreOfNewUpdatedModelFile)
@@ -655,22 +621,11 @@ namespace Microsoft.CortanaAnalyticsUtilities
 
         private async Task<bool> InvokeService(Uri url, string apiKey, string strAccount, string key, string containerName, string striLearnerReTrain, string ModelName, string strRelativePath, string strStorageAcc, string strSasToken)
         {
-            // Read but not used in this method.
-            NameValueCollection appSettings = ConfigurationManager.AppSettings;
-            var cred = new StorageCredentials(strAccount, key);
-            var account = new CloudStorageAccount(cred, true);
-            var cloudBlobClient = account.CreateCloudBlobClient();
-            CloudBlobContainer blobContainer = cloudBlobClient.GetContainerReference(containerName);
-
-            string BaseLocation = strStorageAcc;
-            string RelativeLocation = strRelativePath;
-            string SasBlobToken = strSasToken;
-
             // Only one resource is replaced per call. Name must match the trainable resource name
             // in the web service for the update to apply.
             ResourceLocations resourceLocations = new ResourceLocations
             {
-                Resources = new[] { new ResourceLocation { Name = ModelName, Location = new AzureBlobDataReference { BaseLocation = BaseLocation, RelativeLocation = RelativeLocation, SasBlobToken = SasBlobToken } } }
+                Resources = new[] { new ResourceLocation { Name = ModelName, Location = new AzureBlobDataReference { BaseLocation = strStorageAcc, RelativeLocation = strRelativePath, SasBlobToken = strSasToken } } }
             };
 
             using (HttpClient client = new HttpClient())
@@ -711,12 +666,10 @@ namespace Microsoft.CortanaAnalyticsUtilities
             var account = new CloudStorageAccount(cred, true);
             var cloudBlobClient = account.CreateCloudBlobClient();
             CloudBlobContainer blobContainer = cloudBlobClient.GetContainerReference(ContainerName);
-            string blobName2 = newiLearnerFile;
-            string retrainedName = blobName2;
-            CloudBlockBlob retrainedblockBlob = blobContainer.GetBlockBlobReference(blobName2);
-            string retrainedilearner = retrainedblockBlob.DownloadText();
-            CloudBlockBlob blockBlob4 = blobContainer.GetBlockBlobReference(DateTime.UtcNow.ToString() + "_" + retrainedName);
-            blockBlob4.UploadText(retrainedilearner); //UploadText
+            CloudBlockBlob retrainedBlockBlob = blobContainer.GetBlockBlobReference(newiLearnerFile);
+            string retrainedilearner = retrainedBlockBlob.DownloadText();
+            CloudBlockBlob learnerBackupBlob = blobContainer.GetBlockBlobReference(DateTime.UtcNow.ToString() + "_" + newiLearnerFile);
+            learnerBackupBlob.UploadText(retrainedilearner);
             // This path always patches, whatever the model's score.
             Log.Debug(OutputStrings.ModelPatchingStarted);
 
