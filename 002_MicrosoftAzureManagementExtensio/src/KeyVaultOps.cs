@@ -24,34 +24,34 @@ namespace Microsoft.Azure.ManagementExtensions
         {
             // Every instance method signs in again for the management resource, so each call works
             // with a current token.
-            var auth_result = await Authenticator.Authenticate("https://management.core.windows.net/");
+            var authResult = await Authenticator.Authenticate("https://management.core.windows.net/");
             // The signed-in user's unique ID becomes the object ID of the vault's first access
             // rule, giving the creator full rights.
-            var objectId = auth_result.UserInfo.UniqueId;
+            var objectId = authResult.UserInfo.UniqueId;
             if (objectId == null)
                 throw new Exception("Can't get the current user's object ID");
 
-            return await NewKeyVaultAsync(auth_result.AccessToken, Authenticator.TenantId, SubscriptionId,
+            return await NewKeyVaultAsync(authResult.AccessToken, Authenticator.TenantId, SubscriptionId,
                 ResourceGroupName, keyvaultName, location, objectId, tags);
         }
 
         public async Task<Vault> GetKeyVaultAsync(string keyvaultName)
         {
-            var auth_result = await Authenticator.Authenticate("https://management.core.windows.net/");
-            return await GetKeyVaultAsync(auth_result.AccessToken, SubscriptionId, ResourceGroupName, keyvaultName);
+            var authResult = await Authenticator.Authenticate("https://management.core.windows.net/");
+            return await GetKeyVaultAsync(authResult.AccessToken, SubscriptionId, ResourceGroupName, keyvaultName);
         }
 
         public async Task DeleteKeyVaultAsync(string keyvaultName)
         {
-            var auth_result = await Authenticator.Authenticate("https://management.core.windows.net/");
-            await DeleteKeyVaultAsync(auth_result.AccessToken, SubscriptionId, ResourceGroupName, keyvaultName);
+            var authResult = await Authenticator.Authenticate("https://management.core.windows.net/");
+            await DeleteKeyVaultAsync(authResult.AccessToken, SubscriptionId, ResourceGroupName, keyvaultName);
         }
 
         public async Task SetKeyVaultAccessPolicy(string keyvaultName, IList<string> certificatePermissions,
                       IList<string> keyPermissions, IList<string> secretPermissions, string objectId)
         {
-            var auth_result = await Authenticator.Authenticate("https://management.core.windows.net/");
-            await SetKeyVaultAccessPolicy(auth_result.AccessToken, Authenticator.TenantId, SubscriptionId, 
+            var authResult = await Authenticator.Authenticate("https://management.core.windows.net/");
+            await SetKeyVaultAccessPolicy(authResult.AccessToken, Authenticator.TenantId, SubscriptionId, 
                       ResourceGroupName, keyvaultName, certificatePermissions, keyPermissions, secretPermissions, objectId);
         }
 
@@ -63,9 +63,9 @@ namespace Microsoft.Azure.ManagementExtensions
         protected static async Task<KeyVaultManagementClient> NewKeyVaultManagementClient(
                             IAuthenticator authenticator, string subscriptionId)
         {
-            var auth_result = await authenticator.Authenticate("https://management.core.windows.net/");
+            var authResult = await authenticator.Authenticate("https://management.core.windows.net/");
             var client = new KeyVaultManagementClient(
-                credentials: new TokenCredentials(auth_result.AccessToken))
+                credentials: new TokenCredentials(authResult.AccessToken))
             { SubscriptionId = subscriptionId };
             return client;
         }
@@ -96,7 +96,7 @@ namespace Microsoft.Azure.ManagementExtensions
                         {
                             TenantId = tenant,
                             ObjectId = Guid.Parse(currentUserObjectId),
-                            Permissions = new Microsoft.Azure.Management.KeyVault.Models.Permissions
+                            Permissions = new Permissions
                             {
                                 Certificates = permissions,
                                 Keys = permissions,
@@ -109,9 +109,8 @@ namespace Microsoft.Azure.ManagementExtensions
                 };
                 // CreateOrUpdate replaces an existing vault of the same name in the resource
                 // group, so its access rules end up as just this single entry.
-                var resources = await client.Vaults.CreateOrUpdateAsync(resourceGroupName, keyvaultName, 
+                return await client.Vaults.CreateOrUpdateAsync(resourceGroupName, keyvaultName, 
                     new VaultCreateOrUpdateParameters(location, properties, tags));
-                return resources;
             }
         }
 

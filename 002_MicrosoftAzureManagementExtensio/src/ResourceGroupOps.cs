@@ -266,7 +266,7 @@ namespace Microsoft.Azure.ManagementExtensions
         {
             var serviceCreds = new TokenCredentials(accessToken);
 
-            using (var client = new Microsoft.Azure.Management.ResourceManager.ResourceManagementClient(serviceCreds))
+            using (var client = new ResourceManagementClient(serviceCreds))
             {
                 client.SubscriptionId = subscriptionId;
 
@@ -285,7 +285,7 @@ namespace Microsoft.Azure.ManagementExtensions
         {
             var serviceCreds = new TokenCredentials(accessToken);
 
-            using (var client = new Microsoft.Azure.Management.ResourceManager.ResourceManagementClient(serviceCreds))
+            using (var client = new ResourceManagementClient(serviceCreds))
             {
                 client.SubscriptionId = subscriptionId;
 
@@ -333,7 +333,7 @@ namespace Microsoft.Azure.ManagementExtensions
                 {
                     // Registering a provider is idempotent.  If the provider is already registered
                     // trying to register again has no effect and takes only milliseconds to finish.
-                    var registration = await client.Providers.RegisterAsync(providerName);
+                    await client.Providers.RegisterAsync(providerName);
                 }
             }
 
